@@ -28,7 +28,7 @@ namespace SCMMigrate
 
                 scmEngine scmEng = new scmEngine(user, password, server, port);
 
-                scmEng.Execute(mainline, branch, newMainline);
+                scmEng.Execute(branch, mainline, newMainline);
 
             }
             else
