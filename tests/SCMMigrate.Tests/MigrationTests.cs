@@ -47,7 +47,7 @@ namespace SCMMigrate.Tests
             Assert.Equal(output, File.ReadAllText(Path.Combine(workDir, "C:\\SSCMMigrate.log")));
             JsonElement branches = JsonDocument.Parse(File.ReadAllText(StorePath)).RootElement.GetProperty("Branches");
             JsonElement newRepos = branches.GetProperty("NewMain").GetProperty("Repos");
-            Assert.Equal(new[] { "NewMain", "NewMain/src", "NewMain/src/lib" }, newRepos.EnumerateObject().Select(repo => repo.Name));
+            Assert.Equal(new[] { "NewMain", "NewMain/src", "NewMain/src/lib", "NewMain/Maintenance" }, newRepos.EnumerateObject().Select(repo => repo.Name));
             foreach (JsonProperty repo in branches.GetProperty("Fix1").GetProperty("Repos").EnumerateObject())
             {
                 JsonElement newFiles = newRepos.GetProperty("NewMain" + repo.Name.Substring("Main".Length));
@@ -66,6 +66,10 @@ namespace SCMMigrate.Tests
                     }
                 }
             }
+
+            String rerun = Run("Fix1", "Main", "NewMain", "admin", "secret", "localhost", "4900");
+            Assert.Contains("Error adding files to NewMain.\n", rerun);
+            Assert.Contains("Error adding files to NewMain/src.\n", rerun);
         }
 
         [Theory]

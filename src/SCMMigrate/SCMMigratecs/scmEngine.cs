@@ -113,7 +113,7 @@ namespace SCMMigrate
 
             else
             {
-                repoPath = repoPath.Replace(oldRepo, newMainline);
+                repoPath = newMainline + repoPath.Substring(oldRepo.Length);
             }
 
             return repoPath;
@@ -215,7 +215,13 @@ namespace SCMMigrate
                                         {
                                             // checkin file to branch( or new mainline )
                                             SetContext(newMainline, newMainline);
-                                            SSCMAPI.AddFile(context, newRepo, workDir + "\\" + files[fileI].GetName(), "Added via API", addOptions, 0);
+                                            result3 = SSCMAPI.AddFile(context, newRepo, workDir + "\\" + files[fileI].GetName(), "Added via API", addOptions, 0);
+                                            if (!result3.IsOk())
+                                            {
+                                                Logger.WriteLine("Error adding files to " + newRepo + ".\n");
+                                                Logger.WriteLine("Error reported: \n");
+                                                Logger.WriteLine(SSCMAPI.GetLastError(result3));
+                                            }
                                             
                                             SetContext(oldBranch, oldMainline);
                                         }
@@ -236,7 +242,13 @@ namespace SCMMigrate
                                         {
                                             // checkin file to branch( or new mainline )
                                             SetContext(newMainline, newMainline);
-                                            SSCMAPI.AddFile(context, newRepo, workDir + "\\" + files[fileI].GetName(), "Added via API", addOptions, 0);
+                                            result2 = SSCMAPI.AddFile(context, newRepo, workDir + "\\" + files[fileI].GetName(), "Added via API", addOptions, 0);
+                                            if (!result2.IsOk())
+                                            {
+                                                Logger.WriteLine("Error adding files to " + newRepo + ".\n");
+                                                Logger.WriteLine("Error reported: \n");
+                                                Logger.WriteLine(SSCMAPI.GetLastError(result2));
+                                            }
                                            
                                             SetContext(oldBranch, oldMainline);
                                         }
