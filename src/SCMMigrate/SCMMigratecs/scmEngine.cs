@@ -193,8 +193,8 @@ namespace SCMMigrate
                             // go thru all the file history looking for all check in.
                             for (int i = 0; i < fileHistory.Length; i++)
                             {
-                                String version = fileHistory[i].GetFileAction().ToString();
-                                uint version2 = fileHistory[i].GetVersion();
+                                String action = fileHistory[i].GetFileAction().ToString();
+                                uint version = fileHistory[i].GetVersion();
 
 
                                 AddOptions addOptions = new AddOptions();
@@ -202,7 +202,7 @@ namespace SCMMigrate
                                 checkoutOptions.SetExclusive(true);
                                 CheckinOptions options = new CheckinOptions();
 
-                                switch (version)
+                                switch (action)
                                 {
 
                                     case "AddToRepository":
@@ -210,7 +210,7 @@ namespace SCMMigrate
                                         // get file from mainline
 
 
-                                        SSCMResult result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version2, false);
+                                        SSCMResult result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version, false);
                                         if (result3.IsOk())
                                         {
                                             // checkin file to branch( or new mainline )
@@ -237,7 +237,7 @@ namespace SCMMigrate
 
                                     case "AddFromBranch":
 
-                                        SSCMResult result2 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version2, false);
+                                        SSCMResult result2 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version, false);
                                         if (result2.IsOk())
                                         {
                                             // checkin file to branch( or new mainline )
@@ -271,7 +271,7 @@ namespace SCMMigrate
                                         if (result4.IsOk())
                                         {
                                             SetContext(oldBranch, oldMainline);
-                                            result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version2, false);
+                                            result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version, false);
                                             if (result3.IsOk())
                                             {
                                                 SetContext(newMainline, newMainline);
@@ -315,7 +315,7 @@ namespace SCMMigrate
                                         if (result4.IsOk())
                                         {
                                             SetContext(oldBranch, oldMainline);
-                                            result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version2, false);
+                                            result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version, false);
                                             if (result3.IsOk())
                                             {
                                                 SetContext(newMainline, newMainline);
@@ -357,7 +357,7 @@ namespace SCMMigrate
                                         if (result4.IsOk())
                                         {
                                             SetContext(oldBranch, oldMainline);
-                                            result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version2, false);
+                                            result3 = SSCMAPI.GetFile(context, oldRepo, files[fileI].GetName(), workDir, TimestampType.AccessCurrent, ref version, false);
                                             if (result3.IsOk())
                                             {
                                                 SetContext(newMainline, newMainline);
