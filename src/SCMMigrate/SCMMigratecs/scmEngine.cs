@@ -105,7 +105,7 @@ namespace SCMMigrate
             String oldRepo = "";
            
             SetContext(oldBranch, oldMainline);
-            SSCMResult reposult = SSCMAPI.ListRootRepo(context, out oldRepo);
+            SSCMAPI.ListRootRepo(context, out oldRepo);
             if (oldRepo == repoPath)
             {
                 repoPath = newMainline;
